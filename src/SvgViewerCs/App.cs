@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SvgViewerCs
+{
+    public class App : Application
+    {
+    }
+}
