@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.IO.Compression;
+using System.Reflection;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
@@ -53,7 +54,7 @@ namespace SvgViewerCs
 
             if (IsSvgz(path))
             {
-                Message(string.Format("[MainWindow.OpenSvgUseTempFile()] decompressed stream"));
+                Message(string.Format("[MainWindow.OpenSvgUseStream()] decompressed stream"));
                 //gzip圧縮の解除を行い、開く。
                 using (FileStream fsStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (GZipStream zStream = new GZipStream(fsStream, CompressionMode.Decompress))
@@ -64,7 +65,7 @@ namespace SvgViewerCs
             }
             else
             {
-                Message(string.Format("[MainWindow.OpenSvgUseTempFile()] plain stream"));
+                Message(string.Format("[MainWindow.OpenSvgUseStream()] plain stream"));
                 //そのまま開く。
                 using (FileStream fStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
@@ -336,6 +337,8 @@ namespace SvgViewerCs
 
         private void HelpMenuVersion(object sender, RoutedEventArgs e)
         {
+            var name = Assembly.GetExecutingAssembly().GetName();
+            Message(string.Format("[MainWindow.HelpMenuVersion()] {0} {1}", name.Name, name.Version));
         }
 
         #endregion

@@ -1,0 +1,25 @@
+// Stands in for the SharpVectors library: a canvas that shows one drawing at the drawing's size.
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace SharpVectors.Runtime
+{
+    public class SvgDrawingCanvas : Canvas
+    {
+        public void RenderDiagrams(DrawingGroup drawing)
+        {
+            this.Children.Clear();
+            this.Children.Add(new Image() { Source = new DrawingImage(drawing) });
+            if (!drawing.Bounds.IsEmpty)
+            {
+                this.Width = drawing.Bounds.Width;
+                this.Height = drawing.Bounds.Height;
+            }
+        }
+
+        public void UnloadDiagrams()
+        {
+            this.Children.Clear();
+        }
+    }
+}
