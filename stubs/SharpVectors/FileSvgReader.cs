@@ -3,7 +3,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using System.Xml;
