@@ -1,4 +1,5 @@
 // Stands in for the SharpVectors library: a canvas that shows one drawing at the drawing's size.
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 
@@ -10,10 +11,11 @@ namespace SharpVectors.Runtime
         {
             this.Children.Clear();
             this.Children.Add(new Image() { Source = new DrawingImage(drawing) });
-            if (!drawing.Bounds.IsEmpty)
+            Rect bounds = drawing.Bounds;
+            if (!bounds.IsEmpty)
             {
-                this.Width = drawing.Bounds.Width;
-                this.Height = drawing.Bounds.Height;
+                this.Width = bounds.Width;
+                this.Height = bounds.Height;
             }
         }
 
