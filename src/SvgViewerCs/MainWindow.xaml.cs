@@ -356,11 +356,11 @@ namespace SvgViewerCs
             double v;
             if (s > 0.0)
             {
-                v = s;
+                v = 1.0 + s;
             }
             else if (s < 0.0)
             {
-                v = 1.0 / Math.Abs(s);
+                v = 1.0 / (1.0 + Math.Abs(s));
             }
             else
             {
