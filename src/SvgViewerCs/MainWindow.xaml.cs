@@ -89,12 +89,12 @@ namespace SvgViewerCs
                 using (GZipStream zStream = new GZipStream(fsStream, CompressionMode.Decompress))
                 using (FileStream fStream = new FileStream(tmpPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
                 {
-                    var simpleFileStream = new byte[1024];
+                    var buffer = new byte[1024];
                     int readSize;
 
-                    while ((readSize = zStream.Read(simpleFileStream, 0, simpleFileStream.Length)) > 0)
+                    while ((readSize = zStream.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        fStream.Write(simpleFileStream, 0, readSize);
+                        fStream.Write(buffer, 0, readSize);
                     }
                 }
             }
@@ -105,12 +105,12 @@ namespace SvgViewerCs
                 using (FileStream fsStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (FileStream fStream = new FileStream(tmpPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
                 {
-                    var simpleFileStream = new byte[1024];
+                    var buffer = new byte[1024];
                     int readSize;
 
-                    while ((readSize = fsStream.Read(simpleFileStream, 0, simpleFileStream.Length)) > 0)
+                    while ((readSize = fsStream.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        fStream.Write(simpleFileStream, 0, readSize);
+                        fStream.Write(buffer, 0, readSize);
                     }
                 }
             }
