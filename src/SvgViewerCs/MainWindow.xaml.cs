@@ -50,8 +50,6 @@ namespace SvgViewerCs
         /// <param name="path"></param>
         private void OpenSvgUseStream(string path)
         {
-            Func<FileSvgReader, System.Windows.Media.DrawingGroup> x = null;
-
             if (IsSvgz(path))
             {
                 Message(string.Format("[MainWindow.OpenSvgUseStream()] decompressed stream"));
@@ -59,8 +57,7 @@ namespace SvgViewerCs
                 using (FileStream fsStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (GZipStream zStream = new GZipStream(fsStream, CompressionMode.Decompress))
                 {
-                    x = fileReader => fileReader.Read(zStream);
-                    OpenSvgFile(x);
+                    OpenSvgFile(fileReader => fileReader.Read(zStream));
                 }
             }
             else
@@ -69,8 +66,7 @@ namespace SvgViewerCs
                 //そのまま開く。
                 using (FileStream fStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
-                    x = fileReader => fileReader.Read(fStream);
-                    OpenSvgFile(x);
+                    OpenSvgFile(fileReader => fileReader.Read(fStream));
                 }
             }
         }
